@@ -10,10 +10,10 @@ public sealed class ConfigurationRequiredLauncherController : ILauncherControlle
 
     public ConfigurationRequiredLauncherController(string? detail = null)
     {
-        // Phase stays Unknown and every count is zero because no client check can run without
+        // Phase stays ConfigurationRequired and every count is zero because no client check can run without
         // configuration.
         _snapshot = new LauncherSnapshot(
-            LauncherPhase.Unknown,
+            LauncherPhase.ConfigurationRequired,
             "PUBLICATION AUTHORITY AWAITS CONFIGURATION",
             null,
             null,

@@ -4,16 +4,6 @@ using PELDAREX.Launcher.Core.Patching;
 
 namespace PELDAREX.Launcher.Core.Launcher;
 
-public interface IProcessStarter
-{
-    /// <summary>
-    /// Must retain no handle; the caller either observes the process directly or
-    /// launcher-owned process-wait code disposes a launcher-resolved id handle.
-    /// A detached launcher must not keep an inheritable handle to the game.
-    /// </summary>
-    Process? Start(ProcessStartInfo startInfo);
-}
-
 public sealed class SystemProcessStarter : IProcessStarter
 {
     public Process? Start(ProcessStartInfo startInfo) =>

@@ -24,11 +24,16 @@ public sealed record LauncherProgress(
 public sealed record StockRecoveryIssue(string Path, ClientFileState State);
 
 /// <summary>Headless launcher behavior consumed by both window adapters.</summary>
+/// <summary>Main-thread state and command surface consumed by the native UI.</summary>
 public interface ILauncherController
 {
+    /// <summary>
+    /// Snapshot holds the current state, and SnapshotChanged passes the replacement snapshot to
+    /// handlers.
+    /// </summary>
     LauncherSnapshot Snapshot { get; }
     bool ReducedMotion { get; }
-    event EventHandler<LauncherSnapshot> SnapshotChanged;
+    event EventHandler<LauncherSnapshot>? SnapshotChanged;
 
     Task InitializeAsync(CancellationToken cancellationToken = default);
     Task SelectClientAsync(string clientRoot, CancellationToken cancellationToken = default);
@@ -36,5 +41,8 @@ public interface ILauncherController
     Task RepairAsync(CancellationToken cancellationToken = default);
     Task PlayAsync(CancellationToken cancellationToken = default);
     void SetReducedMotion(bool reducedMotion);
+    /// <summary>
+    /// Cancel is synchronous and returns no task to await.
+    /// </summary>
     void Cancel();
 }

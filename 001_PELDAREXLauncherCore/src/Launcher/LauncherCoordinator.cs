@@ -90,11 +90,11 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
             }
             catch (HttpRequestException exception)
             {
-                Publish(new LauncherSnapshot(LauncherPhase.Reconnect, "THE REALM CANNOT BE REACHED", clientRoot, Error: exception.Message));
+                Publish(new LauncherSnapshot(LauncherPhase.Offline, "THE REALM CANNOT BE REACHED", clientRoot, Detail: exception.Message));
             }
             catch (PatchManifestException exception)
             {
-                Publish(new LauncherSnapshot(LauncherPhase.AuthorityFailure, "AUTHORITY VERIFICATION FAILED", clientRoot, Error: exception.Message));
+                Publish(new LauncherSnapshot(LauncherPhase.TrustFailure, "AUTHORITY VERIFICATION FAILED", clientRoot, Detail: exception.Message));
             }
         }, cancellationToken);
     }
@@ -166,7 +166,7 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
                     LauncherPhase.RepairFailure,
                     "REPAIR COULD NOT BE COMPLETED",
                     clientRoot,
-                    Error: exception.Message));
+                    Detail: exception.Message));
             }
         }, cancellationToken);
     }
@@ -210,10 +210,10 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
                 await _backend.LaunchAsync(
                     clientRoot,
                     processId => Publish(new LauncherSnapshot(
-                        LauncherPhase.Monitoring,
+                        LauncherPhase.GameRunning,
                         "THE GAME IS RUNNING",
                         clientRoot,
-                        Error: $"PELDAREX is monitoring game process {processId}.")),
+                        Detail: $"PELDAREX is monitoring game process {processId}.")),
                     token).ConfigureAwait(false);
                 // After the game closes the client is checked again so changes made while playing
                 // are reported.
@@ -232,18 +232,18 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
             catch (HttpRequestException exception)
             {
                 Publish(new LauncherSnapshot(
-                    LauncherPhase.Reconnect,
+                    LauncherPhase.Offline,
                     "THE REALM CANNOT BE REACHED",
                     clientRoot,
-                    Error: exception.Message));
+                    Detail: exception.Message));
             }
             catch (PatchManifestException exception)
             {
                 Publish(new LauncherSnapshot(
-                    LauncherPhase.AuthorityFailure,
+                    LauncherPhase.TrustFailure,
                     "FINAL AUTHORITY VERIFICATION FAILED",
                     clientRoot,
-                    Error: exception.Message));
+                    Detail: exception.Message));
             }
             catch (Exception exception) when (
                 exception is IOException
@@ -254,7 +254,7 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
                     LauncherPhase.RepairFailure,
                     "THE CLIENT COULD NOT BE LAUNCHED",
                     clientRoot,
-                    Error: exception.Message));
+                    Detail: exception.Message));
             }
         }, cancellationToken);
     }
@@ -326,13 +326,13 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
                 .OrderBy(issue => issue.Path, StringComparer.Ordinal)
                 .ToArray();
             Publish(new LauncherSnapshot(
-                LauncherPhase.StockRecovery,
+                LauncherPhase.StockRecoveryRequired,
                 "ORIGINAL CLIENT FILES REQUIRE RECOVERY",
                 clientRoot,
                 null,
                 0,
                 preparation.RepairPackage.StockRecoveryFiles.Count,
-                StockRecovery: recovery));
+                StockRecoveryIssues: recovery));
             return;
         }
 
@@ -344,14 +344,14 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
                     .Select(deletion => deletion.Tombstone.Path)
                     .OrderBy(path => path, StringComparer.Ordinal));
             Publish(new LauncherSnapshot(
-                LauncherPhase.DeletionConflict,
+                LauncherPhase.ManagedFileConflict,
                 "A MANAGED FILE WAS CHANGED LOCALLY AND WILL NOT BE DELETED",
                 clientRoot,
                 null,
                 0,
                 0,
                 preparation.RepairPackage.DeletionConflicts.Count,
-                Error: paths));
+                Detail: paths));
             return;
         }
 
@@ -365,7 +365,7 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
                 .ToArray();
             var remaining = preparation.RepairPackage.UnknownConflicts.Count - examples.Length;
             Publish(new LauncherSnapshot(
-                LauncherPhase.Conflict,
+                LauncherPhase.UnknownFileConflict,
                 "UNKNOWN FILES REQUIRE REVIEW",
                 clientRoot,
                 null,
@@ -373,7 +373,7 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
                 0,
                 0,
                 preparation.RepairPackage.UnknownConflicts.Count,
-                Error: string.Join(", ", examples) + (remaining > 0 ? $" (+{remaining} more)" : string.Empty)));
+                Detail: string.Join(", ", examples) + (remaining > 0 ? $" (+{remaining} more)" : string.Empty)));
             return;
         }
 

@@ -22,28 +22,26 @@ public sealed record LauncherSnapshot(
     /// while work is running.
     /// </summary>
     public bool CanSelectClient => Phase is LauncherPhase.ClientRequired or
-        LauncherPhase.Idle or
-        LauncherPhase.UpToDate or
         LauncherPhase.RepairAvailable or
         LauncherPhase.Ready or
-        LauncherPhase.Completed or
-        LauncherPhase.Failed or
-        LauncherPhase.Cancelled;
+        LauncherPhase.StockRecoveryRequired or
+        LauncherPhase.ManagedFileConflict or
+        LauncherPhase.UnknownFileConflict or
+        LauncherPhase.Offline or
+        LauncherPhase.TrustFailure or
+        LauncherPhase.RepairFailure;
     /// <summary>
     /// The "or" chain is one pattern on Phase, so a null ClientRoot blocks checking in every phase.
-    /// Unlike selection, checking stays off after Completed or Failed.
+    /// Unlike selection, checking stays off after a conflict or failure.
     /// </summary>
     public bool CanCheck => ClientRoot is not null &&
         Phase is LauncherPhase.ClientRequired or
-        LauncherPhase.Idle or
-        LauncherPhase.UpToDate or
         LauncherPhase.RepairAvailable or
-        LauncherPhase.Ready or
-        LauncherPhase.Cancelled;
+        LauncherPhase.Ready;
     public bool CanRepair => Phase == LauncherPhase.RepairAvailable;
     public bool CanPlay => Phase == LauncherPhase.Ready;
     /// <summary>
     /// These are exactly the busy phases, which no other action allows.
     /// </summary>
-    public bool CanCancel => Phase is LauncherPhase.Checking or LauncherPhase.Downloading or LauncherPhase.Repairing or LauncherPhase.FinalVerification;
+    public bool CanCancel => Phase is LauncherPhase.CheckingAuthority or LauncherPhase.Scanning or LauncherPhase.Repairing or LauncherPhase.VerifyingRepair or LauncherPhase.FinalVerification;
 }

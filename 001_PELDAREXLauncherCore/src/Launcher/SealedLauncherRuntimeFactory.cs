@@ -66,7 +66,7 @@ public static class SealedLauncherRuntimeFactory
         string normal = value.Replace('-', '+').Replace('_', '/');
         // Unpadded length mod 4 gives the padding to add: 0 needs none, 2 needs "==", 3 needs "=".
         // A remainder of 1 cannot be valid base64.
-        string padding = normal.Length % 4 switch { 0 => string.Empty, 2 => "==", 3 => "=", _ => throw new PatchManifestException("Root public key encoding is invalid.") };
+        string padding = (normal.Length % 4) switch { 0 => string.Empty, 2 => "==", 3 => "=", _ => throw new PatchManifestException("Root public key encoding is invalid.") };
         normal += padding;
         try { return Convert.FromBase64String(normal); }
         catch (FormatException exception) { throw new PatchManifestException("Root public key encoding is invalid.", exception); }

@@ -2,15 +2,6 @@ using System.Security.Cryptography;
 
 namespace PELDAREX.Launcher.Core.Patching;
 
-/// <summary>Classification for one declared client file.</summary>
-public enum ClientFileState
-{
-    Valid,
-    Missing,
-    SizeMismatch,
-    Sha256Mismatch
-}
-
 /// <summary>Scan result for one manifest entry.</summary>
 public sealed record ClientFileScan(
     PatchFileEntry File,
@@ -84,7 +75,7 @@ public sealed class ClientScanner
             // ToLowerInvariant result.
             var state = string.Equals(actual, entry.Sha256, StringComparison.Ordinal)
                 ? ClientFileState.Valid
-                : ClientFileState.Sha256Mismatch;
+                : ClientFileState.HashMismatch;
             results.Add(new ClientFileScan(entry, state, actual));
         }
 

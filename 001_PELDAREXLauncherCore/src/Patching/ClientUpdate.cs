@@ -1,5 +1,6 @@
 namespace PELDAREX.Launcher.Core.Patching;
 
+/// <summary>Classification for one declared client file.</summary>
 /// <summary>
 /// Valid is 0, so a default value reads as valid.
 /// </summary>

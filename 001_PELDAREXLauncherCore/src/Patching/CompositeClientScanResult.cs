@@ -37,7 +37,7 @@ public sealed record CompositeClientScanResult(
         file.State is not ClientFileState.Valid);
 
     public int StockRecoveryCount => Files.Count(static file =>
-        file.File.Authority == EffectiveClientFileAuthority.Stock &&
+        file.File.Authority == EffectiveClientFileAuthority.Baseline &&
         file.State is not ClientFileState.Valid);
 
     public int ManagedDeletionCount => ManagedDeletions.Count(static deletion => deletion.State == ManagedDeletionState.Required);

@@ -1,4 +1,3 @@
-using PELDAREX.Launcher.Core.Authentication.H5;
 using System.Security.Cryptography;
 
 namespace PELDAREX.Launcher.Core.Patching;
@@ -161,8 +160,8 @@ public sealed class CompositeClientScanner
                 // data; every other unlisted file is a conflict.
                 var disposition = H5ClientRuntimePolicy.IsAllowedGeneratedRuntimePath(relative)
                     ? string.Equals(Path.GetExtension(relative), ".log", StringComparison.OrdinalIgnoreCase)
-                        ? UnknownClientFileDisposition.AllowedGeneratedLog
-                        : UnknownClientFileDisposition.AllowedGeneratedData
+                        ? UnknownClientFileDisposition.AllowedRuntimeLog
+                        : UnknownClientFileDisposition.AllowedGeneratedRuntimeFile
                     : UnknownClientFileDisposition.Conflict;
                 results.Add(new UnknownClientFileScan(relative, new FileInfo(file).Length, disposition));
             }

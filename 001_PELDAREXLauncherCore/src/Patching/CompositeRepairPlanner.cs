@@ -31,12 +31,12 @@ public static class CompositeRepairPlanner
                 || canonicalFile != scan.File
                 || !Enum.IsDefined(scan.State))
                 throw new PatchManifestException($"Composite scan result for '{path}' does not match the effective manifest.");
-            // NotObserved files produce no download, recovery or action entry.
-            if (scan.State == ClientFileState.NotObserved)
+            // Valid files produce no download, recovery or action entry.
+            if (scan.State == ClientFileState.Valid)
                 continue;
-            // IlfMutable files are handed back as scans for recovery and never become download
+            // Baseline (stock) files are handed back as scans for recovery and never become download
             // entries, so they need no object path.
-            if (canonicalFile.Authority == FileAuthority.IlfMutable)
+            if (canonicalFile.Authority == EffectiveClientFileAuthority.Baseline)
             {
                 ilfRecoveryFiles.Add(scan);
                 continue;
@@ -94,12 +94,12 @@ public static class CompositeRepairPlanner
         {
             var path = PatchPathPolicy.NormalizeManifestPath(unknown.Path);
             // The expected disposition is recomputed from the path alone: allowed runtime paths
-            // ending in .log are generated files, other allowed paths are ignorable, and
+            // ending in .log are runtime logs, other allowed paths are generated runtime files, and
             // everything else is a conflict. A scan claiming anything different is rejected.
             var expectedDisposition = H5ClientRuntimePolicy.IsAllowedGeneratedRuntimePath(path)
                 ? Path.GetExtension(path).Equals(".log", StringComparison.OrdinalIgnoreCase)
-                    ? UnknownClientFileDisposition.AllowedGeneratedRuntimeFile
-                    : UnknownClientFileDisposition.AllowedIgnorableFile
+                    ? UnknownClientFileDisposition.AllowedRuntimeLog
+                    : UnknownClientFileDisposition.AllowedGeneratedRuntimeFile
                 : UnknownClientFileDisposition.Conflict;
             // Reject an entry whose path is not already canonical, lies
             // outside system/, repeats, names an effective path or carries

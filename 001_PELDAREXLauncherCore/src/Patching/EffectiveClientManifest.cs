@@ -58,7 +58,7 @@ public static class CompositeManifestComposer
         foreach (var file in baseline.Files)
         {
             // Only compatibility files are ordinary enforced inventory. All other baseline entries have a separate explicit identity.
-            if (file.Policy == BaselineFilePolicy.EnforcedCompatibility && H5ClientRuntimePolicy.Classify(file.Path) == BaselineFilePolicy.EnforcedCompatibility) effective.Add(file.Path, new(file.Path, file.Size, file.Sha256, EffectiveClientFileAuthority.Baseline, null, null));
+            if (file.Policy == ClientPathPolicy.Static && H5ClientRuntimePolicy.Classify(file.Path) == ClientPathPolicy.Static) effective.Add(file.Path, new(file.Path, file.Size, file.Sha256, EffectiveClientFileAuthority.Baseline, null, null));
             else nonEnforcedBaseline.Add(file);
         }
         foreach (var file in release.Files)

@@ -145,7 +145,8 @@ public sealed class PatchExecutor : IDisposable
                 0,
                 plan.Actions.Count,
                 0,
-                totalDownloadSize));
+                totalDownloadSize,
+                string.Empty));
 
             using var limiter = new SemaphoreSlim(
                 _options.MaximumConcurrentDownloads,

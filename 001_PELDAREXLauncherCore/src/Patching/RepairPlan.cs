@@ -31,7 +31,7 @@ public static class RepairPlanner
         // Every non-Present state becomes an action, and actions keep the scan's file order, so an
         // all-present scan gives an empty plan.
         RepairAction[] actions = [.. scanResult.Files
-            .Where(file => file.State is not ClientFileState.Present)
+            .Where(file => file.State is not ClientFileState.Valid)
             .Select(file => new RepairAction(
                 file.File.Path,
                 file.File.Size,
@@ -92,7 +92,7 @@ public static class RepairPlanValidator
                 action.DownloadSize != expected.Size ||
                 !string.Equals(action.ExpectedSha256, expected.Sha256, StringComparison.Ordinal) ||
                 action.SourceUrl != expected.Url ||
-                action.Reason == ClientFileState.Present ||
+                action.Reason == ClientFileState.Valid ||
                 !Enum.IsDefined(action.Reason))
             {
                 throw new PatchManifestException($"Repair action for '{normalizedPath}' does not exactly match the validated manifest.");
