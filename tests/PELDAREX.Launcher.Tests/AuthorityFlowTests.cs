@@ -8,75 +8,21 @@ namespace PELDAREX.Launcher.Tests;
 /// <summary>The signed check → repair → play flow against publications made by the stub publisher.</summary>
 public sealed class AuthorityFlowTests : IDisposable
 {
-    private const string Authority = "https://patch.example/authority/";
-    private readonly TempFolder _temp = new();
+    private readonly StubRealm _realm = new();
     private readonly List<LauncherSnapshot> _snapshots = [];
-    private string _served = "";
-    private Func<string, byte[], byte[]>? _alter;
-    private bool _offline;
-    private TaskCompletionSource? _blockCurrent;
 
-    public AuthorityFlowTests()
-    {
-        _temp.Write("stock/system/l2.exe", "#!/bin/sh\nsleep 1\n");
-        _temp.Write("stock/system/L2.ini", "[Stock]");
-        _temp.Write("stock/system/Option.ini", "option=1");
-        _temp.Write("stock/maps/17_25.unr", "stock map");
-        _temp.Write("overlay/system/L2.ini", "[PELDAREX]");
-        _temp.Write("overlay/system/peldarex.dat", "peldarex patch data");
-    }
+    public void Dispose() => _realm.Dispose();
 
-    public void Dispose() => _temp.Dispose();
+    private Task<SealedReleaseProfile> PublishAsync(long sequence) => _realm.PublishAsync(sequence);
 
-    private async Task<SealedReleaseProfile> PublishAsync(long sequence)
-    {
-        var publication = await StubPublisher.PublishAsync(new StubPublishRequest(
-            _temp.Path("stock"), _temp.Path("overlay"), [new IlfTombstoneEntry("system/old-patch.dat", TempFolder.Sha256("old patch"))],
-            _temp.Path("out" + sequence), Authority, sequence, _temp.Path("keys")));
-        _served = publication.PublicationRoot;
-        return publication.Profile;
-    }
-
-    /// <summary>Joins the core's classes as SealedLauncherRuntimeFactory.Create does, over an in-memory server.</summary>
     private LauncherCoordinator Coordinator(SealedReleaseProfile profile, IProcessStarter? starter = null)
     {
-        var served = StubHandler.ServeFolder(Authority, () => _served, (path, bytes) => _alter?.Invoke(path, bytes) ?? bytes);
-        var handler = new StubHandler(async (request, token) =>
-        {
-            if (_offline) throw new HttpRequestException("No route to the realm.");
-            if (_blockCurrent is not null && request.RequestUri!.AbsolutePath.EndsWith("current/current.json"))
-            {
-                _blockCurrent.TrySetResult();
-                await Task.Delay(Timeout.Infinite, token);
-            }
-            return await new HttpMessageInvoker(served).SendAsync(request, token);
-        });
-        var appData = _temp.Path("appdata");
-        var trustStore = new TrustStateStore(appData);
-        var preparation = new AuthorityPreparationService(
-            new AuthorityMetadataClient(new Uri(profile.AuthorityRoot), handler),
-            new PinnedRootKeyRegistry([Base64Url.DecodeCanonical(profile.RootPublicKeySpki, "Root")]), trustStore,
-            new EmbeddedTrustFloors(profile.MinimumKeySetSequence, profile.MinimumPublicationSequence));
-        var backend = new AuthorityLauncherBackend(preparation, trustStore, new PatchExecutor(handler),
-            new GameProcessLauncher(new GameLaunchOptions(profile.GameExecutable, profile.GameArguments), starter),
-            Path.Combine(appData, "PELDAREX", "Launcher", "Staging"));
-        var coordinator = new LauncherCoordinator(new LauncherSettingsStore(appData), backend);
+        var coordinator = _realm.Coordinator(profile, starter);
         coordinator.SnapshotChanged += (_, snapshot) => { lock (_snapshots) _snapshots.Add(snapshot); };
         return coordinator;
     }
 
-    private string Client(bool withOverlay, bool withOldPatch)
-    {
-        foreach (var file in Directory.EnumerateFiles(_temp.Path("stock"), "*", SearchOption.AllDirectories))
-            _temp.Write("client/" + Path.GetRelativePath(_temp.Path("stock"), file), File.ReadAllText(file));
-        if (withOverlay)
-        {
-            _temp.Write("client/system/L2.ini", "[PELDAREX]");
-            _temp.Write("client/system/peldarex.dat", "peldarex patch data");
-        }
-        if (withOldPatch) _temp.Write("client/system/old-patch.dat", "old patch");
-        return _temp.Path("client");
-    }
+    private string Client(bool withOverlay, bool withOldPatch) => _realm.Client(withOverlay, withOldPatch);
 
     private async Task<LauncherSnapshot> CheckAsync(LauncherCoordinator coordinator)
     {
@@ -91,10 +37,10 @@ public sealed class AuthorityFlowTests : IDisposable
         await coordinator.SelectClientAsync(Client(withOverlay: true, withOldPatch: false));
 
         Assert.Equal(LauncherPhase.Ready, (await CheckAsync(coordinator)).Phase);
-        Assert.True(File.Exists(_temp.Path("appdata", "PELDAREX", "Launcher", "trust-state-v1.json")));
-        File.Delete(_temp.Path("client", "system", "peldarex.dat"));
+        Assert.True(File.Exists(_realm.Temp.Path("appdata", "PELDAREX", "Launcher", "trust-state-v1.json")));
+        File.Delete(_realm.Temp.Path("client", "system", "peldarex.dat"));
         Assert.Equal((LauncherPhase.RepairAvailable, 1), ((await CheckAsync(coordinator)).Phase, coordinator.Snapshot.IlfRepairCount));
-        _temp.Write("client/system/L2.ini", "[Edited]");
+        _realm.Temp.Write("client/system/L2.ini", "[Edited]");
         Assert.Equal((LauncherPhase.RepairAvailable, 2), ((await CheckAsync(coordinator)).Phase, coordinator.Snapshot.IlfRepairCount));
     }
 
@@ -109,9 +55,9 @@ public sealed class AuthorityFlowTests : IDisposable
         await coordinator.RepairAsync();
 
         Assert.Equal(LauncherPhase.Ready, coordinator.Snapshot.Phase);
-        Assert.Equal("peldarex patch data", File.ReadAllText(_temp.Path("client", "system", "peldarex.dat")));
-        Assert.Equal("[PELDAREX]", File.ReadAllText(_temp.Path("client", "system", "L2.ini")));
-        Assert.False(File.Exists(_temp.Path("client", "system", "old-patch.dat")));
+        Assert.Equal("peldarex patch data", File.ReadAllText(_realm.Temp.Path("client", "system", "peldarex.dat")));
+        Assert.Equal("[PELDAREX]", File.ReadAllText(_realm.Temp.Path("client", "system", "L2.ini")));
+        Assert.False(File.Exists(_realm.Temp.Path("client", "system", "old-patch.dat")));
         Assert.Contains(_snapshots, snapshot => snapshot.Progress is { Stage: PatchProgressStage.Downloading, CompletedBytes: > 0 });
         Assert.Contains(_snapshots, snapshot => snapshot.Progress is { Stage: PatchProgressStage.Installing });
         Assert.Contains(_snapshots, snapshot => snapshot.Phase == LauncherPhase.VerifyingRepair);
@@ -123,15 +69,15 @@ public sealed class AuthorityFlowTests : IDisposable
         using var coordinator = Coordinator(await PublishAsync(1));
         await coordinator.SelectClientAsync(Client(withOverlay: false, withOldPatch: true));
         await CheckAsync(coordinator);
-        _alter = (path, bytes) => path.EndsWith("files/system/peldarex.dat") ? [.. bytes.Reverse()] : bytes;
+        _realm.Alter = (path, bytes) => path.EndsWith("files/system/peldarex.dat") ? [.. bytes.Reverse()] : bytes;
 
         await coordinator.RepairAsync();
 
         Assert.Equal(LauncherPhase.RepairFailure, coordinator.Snapshot.Phase);
         Assert.Contains("SHA-256", coordinator.Snapshot.Detail);
-        Assert.Equal("[Stock]", File.ReadAllText(_temp.Path("client", "system", "L2.ini")));
-        Assert.True(File.Exists(_temp.Path("client", "system", "old-patch.dat")));
-        Assert.False(File.Exists(_temp.Path("client", "system", "peldarex.dat")));
+        Assert.Equal("[Stock]", File.ReadAllText(_realm.Temp.Path("client", "system", "L2.ini")));
+        Assert.True(File.Exists(_realm.Temp.Path("client", "system", "old-patch.dat")));
+        Assert.False(File.Exists(_realm.Temp.Path("client", "system", "peldarex.dat")));
     }
 
     [Fact]
@@ -140,17 +86,17 @@ public sealed class AuthorityFlowTests : IDisposable
         using var coordinator = Coordinator(await PublishAsync(1));
         await coordinator.SelectClientAsync(Client(withOverlay: true, withOldPatch: false));
         await CheckAsync(coordinator);
-        var first = _served;
+        var first = _realm.Served;
         await PublishAsync(2);
 
         Assert.Equal(LauncherPhase.Ready, (await CheckAsync(coordinator)).Phase);
-        Assert.Equal(2, TrustStateJson.Parse(File.ReadAllText(_temp.Path("appdata", "PELDAREX", "Launcher", "trust-state-v1.json"))).PublicationSequence);
-        var second = _served;
-        _served = first;
+        Assert.Equal(2, TrustStateJson.Parse(File.ReadAllText(_realm.Temp.Path("appdata", "PELDAREX", "Launcher", "trust-state-v1.json"))).PublicationSequence);
+        var second = _realm.Served;
+        _realm.Served = first;
         Assert.Equal(LauncherPhase.TrustFailure, (await CheckAsync(coordinator)).Phase);
         Assert.Contains("rollback", coordinator.Snapshot.Detail);
-        _served = second;
-        _alter = (path, bytes) => path == "current/current.sig.json"
+        _realm.Served = second;
+        _realm.Alter = (path, bytes) => path == "current/current.sig.json"
             ? System.Text.Encoding.UTF8.GetBytes(System.Text.RegularExpressions.Regex.Replace(
                 System.Text.Encoding.UTF8.GetString(bytes), "(\"signature\": \")(.)", match => match.Groups[1].Value + (match.Groups[2].Value == "A" ? "B" : "A")))
             : bytes;
@@ -164,21 +110,21 @@ public sealed class AuthorityFlowTests : IDisposable
         using var coordinator = Coordinator(await PublishAsync(1));
         await coordinator.SelectClientAsync(Client(withOverlay: true, withOldPatch: false));
 
-        _temp.Write("client/maps/17_25.unr", "damaged!!");
+        _realm.Temp.Write("client/maps/17_25.unr", "damaged!!");
         var stock = await CheckAsync(coordinator);
         Assert.Equal(LauncherPhase.StockRecoveryRequired, stock.Phase);
         Assert.Equal(new StockRecoveryIssue("maps/17_25.unr", ClientFileState.HashMismatch), Assert.Single(stock.StockRecoveryIssues!));
-        _temp.Write("client/maps/17_25.unr", "stock map");
-        _temp.Write("client/system/old-patch.dat", "edited old patch");
+        _realm.Temp.Write("client/maps/17_25.unr", "stock map");
+        _realm.Temp.Write("client/system/old-patch.dat", "edited old patch");
         Assert.Equal(LauncherPhase.ManagedFileConflict, (await CheckAsync(coordinator)).Phase);
-        File.Delete(_temp.Path("client", "system", "old-patch.dat"));
-        _temp.Write("client/system/cheat.dll", "extra");
-        _temp.Write("client/system/l2.log", "allowed runtime log");
+        File.Delete(_realm.Temp.Path("client", "system", "old-patch.dat"));
+        _realm.Temp.Write("client/system/cheat.dll", "extra");
+        _realm.Temp.Write("client/system/l2.log", "allowed runtime log");
         var unknown = await CheckAsync(coordinator);
         Assert.Equal((LauncherPhase.UnknownFileConflict, "system/cheat.dll"), (unknown.Phase, unknown.Detail));
-        File.Delete(_temp.Path("client", "system", "cheat.dll"));
+        File.Delete(_realm.Temp.Path("client", "system", "cheat.dll"));
         Assert.Equal(LauncherPhase.Ready, (await CheckAsync(coordinator)).Phase);
-        _offline = true;
+        _realm.Offline = true;
         Assert.Equal(LauncherPhase.Offline, (await CheckAsync(coordinator)).Phase);
     }
 
@@ -193,12 +139,12 @@ public sealed class AuthorityFlowTests : IDisposable
 
         await coordinator.PlayAsync();
 
-        Assert.Equal(_temp.Path("client", "system", "l2.exe"), starter.Started!.FileName);
-        Assert.Equal(_temp.Path("client", "system"), starter.Started.WorkingDirectory);
+        Assert.Equal(_realm.Temp.Path("client", "system", "l2.exe"), starter.Started!.FileName);
+        Assert.Equal(_realm.Temp.Path("client", "system"), starter.Started.WorkingDirectory);
         Assert.Equal(
             [LauncherPhase.FinalVerification, LauncherPhase.Launching, LauncherPhase.GameRunning, LauncherPhase.Scanning, LauncherPhase.Ready],
             _snapshots.Select(snapshot => snapshot.Phase));
-        Directory.Delete(_temp.Path("client", "system"), recursive: true);
+        Directory.Delete(_realm.Temp.Path("client", "system"), recursive: true);
         await coordinator.CheckAsync();
         await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.PlayAsync());
     }
@@ -208,10 +154,10 @@ public sealed class AuthorityFlowTests : IDisposable
     {
         using var coordinator = Coordinator(await PublishAsync(1));
         await coordinator.SelectClientAsync(Client(withOverlay: true, withOldPatch: false));
-        _blockCurrent = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _realm.BlockCurrent = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
         var check = coordinator.CheckAsync();
-        await _blockCurrent.Task;
+        await _realm.BlockCurrent.Task;
         Assert.True(coordinator.Snapshot.CanCancel);
         await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.RepairAsync());
         coordinator.Cancel();
