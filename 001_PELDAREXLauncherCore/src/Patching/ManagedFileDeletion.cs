@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace PELDAREX.Launcher.Core.Patching;
 
 /// <summary>
@@ -32,14 +30,8 @@ public static class ManagedFileDeletion
         var root = PatchPathPolicy.RequireSafeRoot(clientRoot, "Client root");
         PatchPathPolicy.EnsureNoReparsePoints(root, action.Path);
         var destination = PatchPathPolicy.ResolveUnderRoot(root, action.Path);
-        string actual;
-        using (var stream = new FileStream(destination, FileMode.Open, FileAccess.Read, FileShare.Read))
-        {
-            actual = Convert.ToHexStringLower(SHA256.HashData(stream));
-        }
-
         // A file changed since the scan is user content now, so it is refused rather than removed.
-        if (!string.Equals(actual, action.PreviousSha256, StringComparison.Ordinal))
+        if (!PatchRecoveryJournal.MatchesHash(destination, action.PreviousSha256))
         {
             throw new PatchManifestException(
                 "Managed file '" + action.Path + "' no longer matches its tombstone and was not deleted.");

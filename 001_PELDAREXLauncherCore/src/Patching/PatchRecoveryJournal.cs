@@ -252,7 +252,7 @@ internal static class PatchRecoveryJournal
         }
     }
 
-    private static bool MatchesHash(string path, string expected)
+    internal static bool MatchesHash(string path, string expected)
     {
         using var stream = File.OpenRead(path);
         // Lowercase hex is compared ordinally, so expected hashes must be stored in lowercase.

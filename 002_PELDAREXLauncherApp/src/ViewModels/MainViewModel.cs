@@ -20,6 +20,10 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
         nameof(CanCancel), nameof(IsWaiting),
     ];
 
+    /// <summary>Read once: the assembly's version does not change while the window runs.</summary>
+    private static readonly string LauncherVersion = "PELDAREX LAUNCHER " +
+        (typeof(MainViewModel).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "");
+
     private readonly ILauncherController _launcher;
     private readonly IRealmStatusClient _realmStatus;
     private LauncherSnapshot _snapshot;
@@ -130,9 +134,7 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
         private set => SetProperty(ref _gameStatus, value);
     }
 
-    public string VersionText => "PELDAREX LAUNCHER " +
-        (typeof(MainViewModel).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "")
-        + (_snapshot.UpdateName is { } release ? " · RELEASE " + release : string.Empty);
+    public string VersionText => LauncherVersion + (_snapshot.UpdateName is { } release ? " · RELEASE " + release : string.Empty);
 
     public string ProgressText => _snapshot.Progress is { } progress
         ? $"{progress.Stage.ToString().ToUpperInvariant()} {progress.CompletedFiles}/{progress.TotalFiles} {progress.Path}".TrimEnd()
