@@ -78,6 +78,13 @@ public sealed class AuthorityFlowTests : IDisposable
         Assert.Equal("[Stock]", File.ReadAllText(_realm.Temp.Path("client", "system", "L2.ini")));
         Assert.True(File.Exists(_realm.Temp.Path("client", "system", "old-patch.dat")));
         Assert.False(File.Exists(_realm.Temp.Path("client", "system", "peldarex.dat")));
+
+        _realm.Alter = null;
+        await CheckAsync(coordinator);
+        File.Delete(_realm.Temp.Path("client", "system", "old-patch.dat"));
+        Directory.CreateDirectory(_realm.Temp.Path("client", "system", "old-patch.dat"));
+        await coordinator.RepairAsync();
+        Assert.Equal(LauncherPhase.RepairFailure, coordinator.Snapshot.Phase);
     }
 
     [Fact]
@@ -160,6 +167,7 @@ public sealed class AuthorityFlowTests : IDisposable
         await _realm.BlockCurrent.Task;
         Assert.True(coordinator.Snapshot.CanCancel);
         await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.RepairAsync());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.SelectClientAsync(_realm.Temp.Path("stock")));
         coordinator.Cancel();
         await check;
 

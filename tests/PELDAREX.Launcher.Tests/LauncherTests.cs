@@ -58,6 +58,8 @@ public sealed class LauncherTests : IDisposable
         var store = new TrustStateStore(_temp.Root);
         var floors = new EmbeddedTrustFloors(1, 1);
         var installation = Guid.NewGuid().ToString("D");
+        Directory.CreateDirectory(Path.GetDirectoryName(store.StatePath)!);
+        File.WriteAllText(store.StatePath + ".new", "{ interrupted first run");
         store.CreateFirstRun(State(installation, 1, 'a'), floors);
         Assert.Throws<PatchManifestException>(() => store.CreateFirstRun(State(installation, 1, 'a'), floors));
 

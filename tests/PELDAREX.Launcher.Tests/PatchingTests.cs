@@ -13,10 +13,12 @@ public sealed class PatchingTests : IDisposable
         _temp.Write("server/system/L2.ini", "[PELDAREX]");
         _temp.Write("server/system/peldarex.dat", "new patch data");
         _temp.Write("server/maps/a b.unr", "map bytes");
+        _temp.Write("server/system/empty.ini", "");
         var generated = await new PatchManifestGenerator().GenerateAsync(_temp.Path("server"), new Uri("https://patch.example/files"), "release-1");
         var manifest = PatchManifestJson.Parse(PatchManifestJson.Serialize(generated));
         _temp.Write("client/system/L2.ini", "[STOCK!!!]");
         _temp.Write("client/maps/a b.unr", "map bytes");
+        _temp.Write("client/system/empty.ini", "");
         Directory.CreateDirectory(_temp.Path("staging"));
         return (manifest, _temp.Path("client"), _temp.Path("staging"));
     }

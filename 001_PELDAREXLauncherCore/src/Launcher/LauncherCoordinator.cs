@@ -54,17 +54,23 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
         await CheckAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task SelectClientAsync(string clientRoot, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Runs through the same gate as check, repair and play, so a running operation never acts on
+    /// a folder other than the one the settings hold.
+    /// </summary>
+    public Task SelectClientAsync(string clientRoot, CancellationToken cancellationToken = default)
     {
-        cancellationToken.ThrowIfCancellationRequested();
-        // The path is validated before it is saved, so a rejected root never reaches the settings
-        // store.
-        var root = PatchPathPolicy.RequireSafeRoot(clientRoot, "Client root");
-        _settings.Save(new LauncherSettings(root, ReducedMotion));
-        // A scan of the previous folder must not authorize repair or play for the new one.
-        _preparation = null;
-        Publish(new LauncherSnapshot(LauncherPhase.ClientRequired, "CLIENT SELECTED — READY TO VERIFY", root));
-        await Task.CompletedTask;
+        return RunExclusiveAsync(async token =>
+        {
+            // The path is validated before it is saved, so a rejected root never reaches the settings
+            // store.
+            var root = PatchPathPolicy.RequireSafeRoot(clientRoot, "Client root");
+            _settings.Save(new LauncherSettings(root, ReducedMotion));
+            // A scan of the previous folder must not authorize repair or play for the new one.
+            _preparation = null;
+            Publish(new LauncherSnapshot(LauncherPhase.ClientRequired, "CLIENT SELECTED — READY TO VERIFY", root));
+            await Task.CompletedTask;
+        }, cancellationToken);
     }
 
     /// <summary>
@@ -158,6 +164,7 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
             }
             catch (Exception exception) when (
                 exception is IOException
+                or UnauthorizedAccessException
                 or HttpRequestException
                 or PatchManifestException
                 or AggregateException)

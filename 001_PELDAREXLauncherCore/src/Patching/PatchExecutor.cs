@@ -289,10 +289,12 @@ public sealed class PatchExecutor : IDisposable
             }
             foreach (var deletion in appliedDeletions)
             {
+                // The file is already gone once the journal is committed, so it is listed even when
+                // its backup cannot be removed, as installs are.
+                deletedFiles.Add(new PatchDeletedFile(deletion.Action.Path));
                 try
                 {
                     ManagedFileDeletion.Finalize(deletion);
-                    deletedFiles.Add(new PatchDeletedFile(deletion.Action.Path));
                 }
                 catch (Exception ex)
                 {

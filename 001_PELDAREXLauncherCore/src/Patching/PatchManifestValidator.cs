@@ -40,10 +40,10 @@ public static class PatchManifestValidator
 			{
 				throw new PatchManifestException($"Manifest contains duplicate path '{normalizedPath}'.");
 			}
-			// Empty files are rejected, so every entry has at least one byte to download.
-			if (entry.Size <= 0)
+			// An ordinary empty file is a valid entry; only a negative size is malformed.
+			if (entry.Size < 0)
 			{
-				throw new PatchManifestException($"Manifest size for '{normalizedPath}' must be positive.");
+				throw new PatchManifestException($"Manifest size for '{normalizedPath}' must not be negative.");
 			}
 			if (!IsSha256(entry.Sha256))
 			{

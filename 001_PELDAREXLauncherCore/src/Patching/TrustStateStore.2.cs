@@ -293,9 +293,11 @@ public sealed class TrustStateStore
     private void WriteAtomicWithoutBackup(string destination, string contents)
     {
         var candidate = destination + ".new";
+        // Create overwrites a ".new" left by an interrupted first run, which would otherwise block
+        // every retry.
         using (var stream = new FileStream(
             candidate,
-            FileMode.CreateNew,
+            FileMode.Create,
             FileAccess.Write,
             FileShare.None,
             4096,
