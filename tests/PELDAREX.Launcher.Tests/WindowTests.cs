@@ -1,11 +1,14 @@
 using System.Net;
+using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PELDAREX.Launcher.App;
+using PELDAREX.Launcher.App.Controls;
 using PELDAREX.Launcher.App.ViewModels;
 using PELDAREX.Launcher.App.Views;
 using PELDAREX.Launcher.Core.Launcher;
@@ -84,5 +87,18 @@ public sealed class WindowTests : IDisposable
         viewModel.ReducedMotion = true;
         Assert.Equal("MOTION: REDUCED", viewModel.MotionToggleText);
         window.Close();
+
+        // Ash flakes several pixels across light far more of the near layer than one-pixel specks.
+        var scene = new Window { Width = 800, Height = 450, Background = Brushes.Black, Content = new AtmosphereLayer { Depth = AtmosphereDepth.Near, IsAnimationEnabled = false } };
+        scene.Show();
+        Dispatcher.UIThread.RunJobs();
+        using (var frame = scene.CaptureRenderedFrame()!)
+        using (var pixels = frame.Lock())
+        {
+            var bytes = new byte[pixels.RowBytes * pixels.Size.Height];
+            Marshal.Copy(pixels.Address, bytes, 0, bytes.Length);
+            Assert.True(bytes.Chunk(4).Count(pixel => pixel.Take(3).Max() > 20) > 1000);
+        }
+        scene.Close();
     }
 }

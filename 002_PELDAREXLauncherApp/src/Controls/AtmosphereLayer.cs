@@ -533,20 +533,20 @@ public sealed class AtmosphereLayer : Control
 
             for (var index = 0; index < count; index++)
             {
-                var ashFade = isAsh && isDistant ? 0.3 + random.NextDouble() * 0.44 : isAsh ? 0.48 + random.NextDouble() * 0.62 : isDistant ? 0.16 + random.NextDouble() * 0.3 : 0.26 + random.NextDouble() * 0.42;
+                var riseSpeed = isAsh && isDistant ? 0.3 + random.NextDouble() * 0.44 : isAsh ? 0.48 + random.NextDouble() * 0.62 : isDistant ? 0.16 + random.NextDouble() * 0.3 : 0.26 + random.NextDouble() * 0.42;
                 var windSpeed = isAsh ? (isDistant ? 29 + random.NextDouble() * 23 : 55 + random.NextDouble() * 39) : isDistant ? 24 + random.NextDouble() * 25 : 43 + random.NextDouble() * 37;
                 var particleSize = isAsh ? (isDistant ? 5 + random.NextDouble() * 7 : 8 + random.NextDouble() * 11) : isDistant ? 0.55 + random.NextDouble() * 2.1 : 1.1 + random.NextDouble() * 3.4;
                 particles.Add(new AmbientParticle(
                     SeedX: random.NextDouble(),
                     SeedY: random.NextDouble(),
                     HorizontalSpeed: windSpeed,
-                    VerticalSpeed: particleSize,
+                    VerticalSpeed: riseSpeed,
                     WobbleAmplitude: isAsh ? 0.8 + random.NextDouble() * 2.8 : 0.35 + random.NextDouble() * 1.4,
                     WobbleFrequency: 0.28 + random.NextDouble() * 0.72,
                     Phase: random.NextDouble() * Math.PI * 2,
                     Inertia: isDistant ? 0.66 + random.NextDouble() * 0.25 : 0.30 + random.NextDouble() * 0.34,
-                    Width: ashFade,
-                    Height: isAsh ? ashFade * (0.35 + random.NextDouble() * 0.42) : ashFade * (0.34 + random.NextDouble() * 0.25),
+                    Width: particleSize,
+                    Height: isAsh ? particleSize * (0.35 + random.NextDouble() * 0.42) : particleSize * (0.34 + random.NextDouble() * 0.25),
                     Opacity: isAsh
                         ? isDistant ? 0.10 + random.NextDouble() * 0.09 : 0.13 + random.NextDouble() * 0.11
                         : isDistant ? 0.10 + random.NextDouble() * 0.09 : 0.13 + random.NextDouble() * 0.11,
