@@ -31,7 +31,7 @@ dotnet build "$repo/stubs" -v quiet -nologo
 dotnet run --project "$repo/stubs" --no-build -- publish --stock "$demo/stock" --overlay "$demo/overlay" \
     --tombstone "system/old-patch.dat=$old_sha" --out "$demo/out" \
     --authority https://patch.example/authority/ --sequence 1 --keys "$demo/keys"
-dotnet build "$repo/002_PELDAREXLauncherApp/src" -v quiet -nologo \
+dotnet build "$repo/src/PELDAREX.Launcher.App" -v quiet -nologo \
     -p:ReleaseProfile="$demo/out/release-profile.json" -o "$demo/app"
 
 grep -qE '^[^#]*[[:space:]]patch\.example([[:space:]]|$)' /etc/hosts || echo '127.0.0.1 patch.example' >> /etc/hosts
