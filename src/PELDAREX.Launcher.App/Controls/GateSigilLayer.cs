@@ -270,7 +270,7 @@ public sealed class GateSigilLayer : Avalonia.Controls.Control
             float scale,
             bool emphasized)
         {
-            using var trapAccent = new SKPaint
+            using var sparkRing = new SKPaint
             {
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = 3.4f * scale,
@@ -279,10 +279,10 @@ public sealed class GateSigilLayer : Avalonia.Controls.Control
                 BlendMode = SKBlendMode.Plus,
                 MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, 9.5f * scale)
             };
-            canvas.DrawCircle(centerX, centerY, radius, trapAccent);
+            canvas.DrawCircle(centerX, centerY, radius, sparkRing);
 
-            const int trapCount = 13;
-            for (var index = 0; index < trapCount; index++)
+            const int sparkCount = 13;
+            for (var index = 0; index < sparkCount; index++)
             {
                 // Each spark gets its own cadence (0.54..0.98) and phase from its index, so the 13
                 // flicker out of step without any random state.
@@ -299,13 +299,13 @@ public sealed class GateSigilLayer : Avalonia.Controls.Control
 
                 // Spread evenly around the circle, carried along by the ring rotation (converted
                 // to radians), plus a slow wobble of at most ±0.055 rad.
-                var angle = ((Math.PI * 2 * index / trapCount)
+                var angle = ((Math.PI * 2 * index / sparkCount)
                     + (ringAngle * Math.PI / 180))
                     + (Math.Sin((seconds * 0.31) + offset) * 0.055);
                 // Sparks sit on three rings 3.2*scale inside, on and outside the radius, chosen by
                 // index % 3.
-                var trapRadius = radius + (((index % 3) - 1) * 3.2f * scale);
-                var trap = Polar(centerX, centerY, trapRadius, angle);
+                var sparkRadius = radius + (((index % 3) - 1) * 3.2f * scale);
+                var spark = Polar(centerX, centerY, sparkRadius, angle);
                 var alpha = (byte)Math.Clamp(pulse * (emphasized ? 218 : 158), 0, 255);
                 using var haze = new SKPaint
                 {
@@ -323,8 +323,8 @@ public sealed class GateSigilLayer : Avalonia.Controls.Control
                     BlendMode = SKBlendMode.Plus
                 };
                 var flameRadius = (1.1f + ((index % 4) * 0.34f)) * scale;
-                canvas.DrawCircle(trap.X, trap.Y, flameRadius * 2.4f, haze);
-                canvas.DrawCircle(trap.X, trap.Y, flameRadius * 0.55f, flame);
+                canvas.DrawCircle(spark.X, spark.Y, flameRadius * 2.4f, haze);
+                canvas.DrawCircle(spark.X, spark.Y, flameRadius * 0.55f, flame);
             }
         }
 

@@ -16,7 +16,7 @@ public static class CompositeRepairPlanner
             .ToDictionary(static file => file.Path, StringComparer.OrdinalIgnoreCase);
         var patchFiles = new List<PatchFileEntry>();
         var repairActions = new List<RepairAction>();
-        var ilfRecoveryFiles = new List<CompositeClientFileScan>();
+        var stockRecoveryFiles = new List<CompositeClientFileScan>();
         var scannedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var scan in scanResult.Files)
         {
@@ -38,7 +38,7 @@ public static class CompositeRepairPlanner
             // entries, so they need no object path.
             if (canonicalFile.Authority == EffectiveClientFileAuthority.Baseline)
             {
-                ilfRecoveryFiles.Add(scan);
+                stockRecoveryFiles.Add(scan);
                 continue;
             }
             if (string.IsNullOrWhiteSpace(canonicalFile.ObjectPath))
@@ -128,7 +128,7 @@ public static class CompositeRepairPlanner
         return new CompositeRepairPackage(
             patchManifest,
             repairPlan,
-            [.. ilfRecoveryFiles.OrderBy(static file => file.File.Path, StringComparer.Ordinal)],
+            [.. stockRecoveryFiles.OrderBy(static file => file.File.Path, StringComparer.Ordinal)],
             [.. managedDeletionActions.OrderBy(static deletion => deletion.Path, StringComparer.Ordinal)],
             [.. managedDeletionConflicts.OrderBy(static deletion => deletion.Tombstone.Path, StringComparer.Ordinal)],
             unknownConflicts);
