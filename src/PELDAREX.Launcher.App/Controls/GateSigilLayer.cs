@@ -148,7 +148,7 @@ public sealed class GateSigilLayer : Avalonia.Controls.Control
             {
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = 3 * scale,
-                Color = new ((byte)55, (byte)125, (byte)255, (byte)((_emphasized ? 60 : 38) + phase * (_emphasized ? 34 : 24))),
+                Color = new (55, 125, 255, (byte)((_emphasized ? 60 : 38) + phase * (_emphasized ? 34 : 24))),
                 IsAntialias = true,
                 BlendMode = SKBlendMode.Plus,
                 MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, 7.2f * scale)
@@ -157,7 +157,7 @@ public sealed class GateSigilLayer : Avalonia.Controls.Control
             {
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = 0.85f * scale,
-                Color = new ((byte)111, (byte)190, (byte)255, (byte)152),
+                Color = new (111, 190, 255, 152),
                 IsAntialias = true,
                 BlendMode = SKBlendMode.Plus
             };
@@ -166,7 +166,7 @@ public sealed class GateSigilLayer : Avalonia.Controls.Control
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = 1.15f * scale,
                 StrokeCap = SKStrokeCap.Round,
-                Color = new ((byte)211, (byte)229, (byte)255, (byte)196),
+                Color = new (211, 229, 255, 196),
                 IsAntialias = true,
                 BlendMode = SKBlendMode.Plus
             };

@@ -21,7 +21,7 @@ public static class AuthorityPayloadComposer
             Delegated(releaseSpki, AuthorityKeyRole.Release, minimumPublicationSequence, maximumPublicationSequence),
             Delegated(currentSpki, AuthorityKeyRole.Current, minimumPublicationSequence, maximumPublicationSequence)
         }.OrderBy(key => key.KeyId, StringComparer.Ordinal).ToArray();
-        var result = new TrustedKeySet(1, keySetSequence, keys, []);
+        var result = new TrustedKeySet(TrustedKeySetJson.SupportedSchemaVersion, keySetSequence, keys, []);
         TrustedKeySetValidator.Validate(result); return result;
     }
 
@@ -45,7 +45,7 @@ public static class AuthorityPayloadComposer
         var baselinePath = "baselines/" + baseline.BaselineId + "/manifest.json";
         var releasePath = "releases/" + release.ReleaseId + "/manifest.json";
         // Hashes cover the exact payload bytes, not re-serialized manifests.
-        var result = new CurrentPublication(1, keySetSequence, publicationSequence,
+        var result = new CurrentPublication(CurrentPublicationJson.SupportedSchemaVersion, keySetSequence, publicationSequence,
             release.ReleaseId, release.ReleaseSequence,
             Reference(baselinePath, exactBaselinePayload), Reference(releasePath, exactReleasePayload));
         CurrentPublicationValidator.Validate(result); return result;
@@ -62,7 +62,7 @@ public static class AuthorityPayloadComposer
         P256KeyIdentity.ValidateSubjectPublicKeyInfo(owned);
         return new TrustedDelegatedKey(
             P256KeyIdentity.FromSubjectPublicKeyInfo(owned),
-            "ecdsa-p256-sha256-p1363",
+            SignedPayloadEnvelopeValidator.Algorithm,
             Convert.ToBase64String(owned).TrimEnd('=').Replace('+', '-').Replace('/', '_'),
             [role],
             minimumPublicationSequence,

@@ -62,7 +62,7 @@ public sealed class BaselineInventoryConverter
         }
         if (files.Count == 0) throw new PatchManifestException("Baseline TSV contains no files.");
         var result = new ClientBaselineManifest(
-            1, baselineId, archiveSize, archiveSha256, inventoryHash,
+            ClientBaselineManifestJson.SupportedSchemaVersion, baselineId, archiveSize, archiveSha256, inventoryHash,
             files.OrderBy(entry => entry.Path, StringComparer.Ordinal).ToArray());
         ClientBaselineManifestValidator.Validate(result);
         return result;

@@ -120,7 +120,7 @@ public static class CompositeRepairPlanner
             .ToArray();
         // Every output list is sorted by ordinal path so the package has the same order regardless
         // of scan order.
-        var patchManifest = new PatchManifest(1, effectiveManifest.ReleaseId, [.. patchFiles.OrderBy(static file => file.Path, StringComparer.Ordinal)]);
+        var patchManifest = new PatchManifest(PatchManifestJson.SupportedSchemaVersion, effectiveManifest.ReleaseId, [.. patchFiles.OrderBy(static file => file.Path, StringComparer.Ordinal)]);
         var repairPlan = new RepairPlan([.. repairActions.OrderBy(static action => action.Path, StringComparer.Ordinal)]);
         // The download manifest and repair plan are validated together before the package is
         // returned.

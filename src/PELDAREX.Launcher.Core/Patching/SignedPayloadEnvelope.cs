@@ -106,7 +106,7 @@ public static class SignedPayloadEnvelopeValidator
         // bytes; DER-encoded signatures have a different length and fail this check.
         if (Base64Url.DecodeCanonical(
                 envelope.Signature,
-                "Signature").Length != 64)
+                "Signature").Length != P256SignatureVerifier.SignatureSize)
         {
             throw new PatchManifestException(
                 "P-256 P1363 signatures must be exactly 64 bytes.");

@@ -10,7 +10,7 @@ public static class TrustedKeySetValidator
     {
         ArgumentNullException.ThrowIfNull(document);
         // Sequences start at 1; zero or negative values are refused.
-        if (document.SchemaVersion != 1 || document.KeySetSequence <= 0L)
+        if (document.SchemaVersion != TrustedKeySetJson.SupportedSchemaVersion || document.KeySetSequence <= 0L)
         {
             throw new PatchManifestException(
                 "Trusted key-set schema or sequence is invalid.");
@@ -123,7 +123,7 @@ public static class CurrentPublicationValidator
     public static void Validate(CurrentPublication document)
     {
         ArgumentNullException.ThrowIfNull(document);
-        if (document.SchemaVersion != 1 || document.KeySetSequence <= 0L ||
+        if (document.SchemaVersion != CurrentPublicationJson.SupportedSchemaVersion || document.KeySetSequence <= 0L ||
             document.PublicationSequence <= 0L || document.ReleaseSequence <= 0L)
         {
             throw new PatchManifestException(
