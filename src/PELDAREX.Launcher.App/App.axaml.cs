@@ -1,10 +1,8 @@
-using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using PELDAREX.Launcher.App.ViewModels;
 using PELDAREX.Launcher.App.Views;
 using PELDAREX.Launcher.Core.Launcher;
-using System;
 
 namespace PELDAREX.Launcher.App;
 

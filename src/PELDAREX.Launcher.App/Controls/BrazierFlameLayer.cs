@@ -1,13 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Rendering.Composition;
 using Avalonia.Skia;
 using PELDAREX.Launcher.Core.Visual;
 using SkiaSharp;
-using System.Runtime.CompilerServices;
 
 namespace PELDAREX.Launcher.App.Controls;
 

@@ -1,11 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using Avalonia.Rendering.Composition;
 using Avalonia.Skia;
 using SkiaSharp;
-using System;
 
 namespace PELDAREX.Launcher.App.Controls;
 

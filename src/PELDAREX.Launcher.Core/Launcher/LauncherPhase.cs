@@ -1,5 +1,3 @@
-using PELDAREX.Launcher.Core.Patching;
-
 namespace PELDAREX.Launcher.Core.Launcher;
 
 /// <summary>Every launcher-visible condition.</summary>

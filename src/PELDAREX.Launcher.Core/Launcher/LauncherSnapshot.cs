@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace PELDAREX.Launcher.Core.Launcher;
 
 public sealed record LauncherSnapshot(

@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace PELDAREX.Launcher.Core.Patching;
 
 public static class CompositeRepairPlanner

@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace PELDAREX.Launcher.Core.Patching;
 
 public static class H5ClientRuntimePolicy

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace PELDAREX.Launcher.Core.Patching;
 
 public sealed record PatchManifest(int SchemaVersion, string Release, IReadOnlyList<PatchFileEntry> Files);

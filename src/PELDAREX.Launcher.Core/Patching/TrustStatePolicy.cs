@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace PELDAREX.Launcher.Core.Patching;
 
 public static class TrustStateJson

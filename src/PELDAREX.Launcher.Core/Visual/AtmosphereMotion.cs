@@ -1,5 +1,3 @@
-using System;
-
 namespace PELDAREX.Launcher.Core.Visual;
 
 public readonly record struct AtmospherePoint(double X, double Y);
