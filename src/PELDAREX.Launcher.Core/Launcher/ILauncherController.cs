@@ -23,8 +23,10 @@ public sealed record LauncherProgress(
 /// <summary>One repairable manifest entry; never the whole user profile.</summary>
 public sealed record StockRecoveryIssue(string Path, ClientFileState State);
 
-/// <summary>Headless launcher behavior consumed by both window adapters.</summary>
-/// <summary>Main-thread state and command surface consumed by the native UI.</summary>
+/// <summary>
+/// Headless launcher behavior consumed by both window adapters: the main-thread state and command
+/// surface consumed by the native UI.
+/// </summary>
 public interface ILauncherController
 {
     /// <summary>

@@ -60,7 +60,7 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
     /// </summary>
     public Task SelectClientAsync(string clientRoot, CancellationToken cancellationToken = default)
     {
-        return RunExclusiveAsync(async token =>
+        return RunExclusiveAsync(token =>
         {
             // The path is validated before it is saved, so a rejected root never reaches the settings
             // store.
@@ -69,7 +69,7 @@ public sealed class LauncherCoordinator : ILauncherController, IDisposable
             // A scan of the previous folder must not authorize repair or play for the new one.
             _preparation = null;
             Publish(new LauncherSnapshot(LauncherPhase.ClientRequired, "CLIENT SELECTED — READY TO VERIFY", root));
-            await Task.CompletedTask;
+            return Task.CompletedTask;
         }, cancellationToken);
     }
 

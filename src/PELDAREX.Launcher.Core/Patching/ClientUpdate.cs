@@ -1,8 +1,7 @@
 namespace PELDAREX.Launcher.Core.Patching;
 
-/// <summary>Classification for one declared client file.</summary>
 /// <summary>
-/// Valid is 0, so a default value reads as valid.
+/// Classification for one declared client file. Valid is 0, so a default value reads as valid.
 /// </summary>
 public enum ClientFileState
 {
